@@ -4,6 +4,7 @@
  */
 using Confio;
 using Ixvidor.Core;
+using Velopack;
 
 namespace Ixvidor.Updater.Velopack;
 
@@ -44,3 +45,10 @@ public sealed class VelopackUpdaterOptions : UpdateOptions
 		MaximumDeltasBeforeFallback = MaximumDeltasBeforeFallback
 	};
 }
+
+/// <summary>
+/// Source-generated JSON metadata through which the settings section is read.
+/// </summary>
+[System.Text.Json.Serialization.JsonSerializable(typeof(VelopackUpdaterOptions))]
+internal sealed partial class VelopackUpdaterSettingsContext :
+	System.Text.Json.Serialization.JsonSerializerContext;
