@@ -49,9 +49,8 @@ internal sealed class VelopackBackend(
 			// The target must be a full package, and any entry that fails SnapshotAsset aborts the
 			// whole check with InvalidDataException.
 			VelopackAsset targetAsset = SnapshotAsset(updates.TargetFullRelease, VelopackAssetType.Full);
-			VelopackAsset sanitizedTarget = targetAsset;
 			UpdateInfo sanitizedUpdates = new(
-				sanitizedTarget,
+				targetAsset,
 				updates.IsDowngrade,
 				updates.BaseRelease is null ? null : updates.BaseRelease with { },
 				[.. updates.DeltasToTarget.Select(v => SnapshotAsset(v, VelopackAssetType.Delta))]);
@@ -117,14 +116,13 @@ internal sealed class VelopackBackend(
 		await using FileStream package = File.OpenRead(targetFile);
 		// The base class has written the rebuilt package to targetFile. Its measured length and
 		// SHA256 replace the feed's values, and SHA1 is blanked so later checks pick SHA256.
-		VelopackAsset reconstructed = updates.TargetFullRelease with
+		_reconstructedPackage = updates.TargetFullRelease with
 		{
 			Size = package.Length,
 			SHA256 = Convert.ToHexString(
 				await SHA256.HashDataAsync(package, cancelToken)),
 			SHA1 = string.Empty
 		};
-		_reconstructedPackage = reconstructed;
 	}
 
 	private VelopackAsset SnapshotAsset(VelopackAsset asset, VelopackAssetType type)
