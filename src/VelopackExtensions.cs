@@ -137,9 +137,7 @@ public static class VelopackExtensions
 		services.AddSingleton(new Source(createSource));
 		if (configureHttp is not null)
 		{
-			// This name must match VelopackHttpDownloader.ClientName, which the downloads use to
-			// create their client.
-			configureHttp(services.AddHttpClient("Ixvidor.Updater.Velopack"));
+			configureHttp(services.AddHttpClient(VelopackHttpDownloader.ClientName));
 		}
 		return services;
 	}
@@ -148,7 +146,7 @@ public static class VelopackExtensions
 	{
 		// The default source treats Location as a web or local feed.
 		services.TryAddSingleton(new Source(CreateFeedSource));
-		services.AddHttpClient("Ixvidor.Updater.Velopack")
+		services.AddHttpClient(VelopackHttpDownloader.ClientName)
 			.ConfigurePrimaryHttpMessageHandler(() => new HttpClientHandler
 			{
 				AllowAutoRedirect = true,
@@ -166,8 +164,6 @@ public static class VelopackExtensions
 			{
 				ArgumentException.ThrowIfNullOrWhiteSpace(channel, nameof(options.ExplicitChannel));
 			}
-			IVelopackLocator locator = VelopackLocator.Current;
-
 			// A source factory that returns null fails here with a clear message rather than later
 			// inside Velopack.
 			return new VelopackBackend(
@@ -175,7 +171,7 @@ public static class VelopackExtensions
 					throw new InvalidOperationException(
 						"The Velopack source factory returned null."),
 				options,
-				locator,
+				VelopackLocator.Current,
 				options.SilentApply);
 		});
 	}
